@@ -537,7 +537,7 @@ namespace OneWaySync
         /// </summary>
         private void BtnCleanupTrash_Click(object sender, System.EventArgs e)
         {
-            var roots = GetCleanupRoots();
+            var roots = GetCleanupRoots(_config, _searchRoot);
             if (roots.Count == 0)
             {
                 System.Windows.Forms.MessageBox.Show(
@@ -554,13 +554,13 @@ namespace OneWaySync
             try { _config.Save(_configPath); } catch (Exception ex) { Logger.LogError("Сохранение конфига после очистки корзины", ex); }
         }
 
-        private System.Collections.Generic.List<string> GetCleanupRoots()
+        public static System.Collections.Generic.List<string> GetCleanupRoots(SyncConfig config, string searchRoot)
         {
             var roots = new System.Collections.Generic.List<string>();
 
-            if (_config?.Pairs != null)
+            if (config?.Pairs != null)
             {
-                foreach (var pair in _config.Pairs)
+                foreach (var pair in config.Pairs)
                 {
                     try
                     {
@@ -576,9 +576,9 @@ namespace OneWaySync
                     catch { }
                 }
             }
-            if (_config?.TrackedFiles != null)
+            if (config?.TrackedFiles != null)
             {
-                foreach (var tf in _config.TrackedFiles)
+                foreach (var tf in config.TrackedFiles)
                 {
                     try
                     {
@@ -588,8 +588,8 @@ namespace OneWaySync
                     catch { }
                 }
             }
-            if (!System.String.IsNullOrEmpty(_searchRoot) && System.IO.Directory.Exists(_searchRoot))
-                roots.Add(_searchRoot);
+            if (!System.String.IsNullOrEmpty(searchRoot) && System.IO.Directory.Exists(searchRoot))
+                roots.Add(searchRoot);
 
             // The same folder can come from several sources, so duplicates are removed without
             // regard to case, as Windows paths are compared.

@@ -331,7 +331,7 @@ namespace OneWaySync
                     _searcher.Search(root, query, matchCase, searchFiles, searchDirs,
                         result =>
                         {
-                            if (result.Match == MatchKind.Full)
+                            if (result.Match == SearchMatchType.Full)
                             {
                                 // Runs on the Task.Run worker, not the UI thread: these lists and
                                 // sets are filled here and read by the UI only after the await has

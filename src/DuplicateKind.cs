@@ -1,0 +1,10 @@
+namespace OneWaySync
+{
+    public enum DuplicateKind
+    {
+        Copies,
+        LocalCopies,
+        Versions,
+        Updated
+    }
+}

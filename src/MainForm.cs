@@ -1,0 +1,359 @@
+using System;
+using System.Collections.Generic;
+using System.Drawing;
+using System.IO;
+using System.Linq;
+using System.Threading.Tasks;
+using System.Windows.Forms;
+
+namespace OneWaySync
+{
+    /// <summary>
+    /// Главное окно: пары синхронизации, их исключения и инструменты.
+    /// Конфиг сохраняется после каждого изменения и при закрытии.
+    /// </summary>
+    public class MainForm : Form
+    {
+        private readonly string _configPath;
+        private readonly SyncConfig _config;
+        private readonly SyncEngine _engine = new SyncEngine();
+        private readonly TrackedFileManager _tracked;
+
+        private ListView listPairs;
+        private Button btnRemovePair;
+        private Button btnSubfolder;
+        private Button btnSync;
+        private Button btnSyncAll;
+        private Button btnPairExclusions;
+        private CheckBox chkDelete;
+        private CheckBox chkArchive;
+        private Label lblStatus;
+        // Пока флажки показывают выбранную пару, их CheckedChanged ничего не меняет.
+        private bool _showingPair;
+
+        public MainForm(string configPath)
+        {
+            _configPath = configPath;
+            _config = SyncConfig.Load(configPath);
+            _engine.SetGlobalExclusions(_config.Exclusions);
+            _tracked = new TrackedFileManager(_config.TrackedFiles, _config.TrackedFolders);
+
+            InitializeComponent();
+            Icon = Properties.Resources.content_duplicate;
+
+            CleanupDeletedAtStart(_config);
+            SaveConfig();
+            RefreshPairs();
+            _tracked.Start();
+            FormClosed += (s, e) =>
+            {
+                _tracked.Dispose();
+                SaveConfig();
+            };
+        }
+
+        private void InitializeComponent()
+        {
+            Text = "Односторонняя синхронизация";
+            Width = 1100;
+            Height = 760;
+            MinimumSize = new Size(800, 560);
+            StartPosition = FormStartPosition.CenterScreen;
+            Font = new Font("Segoe UI", 9.5f);
+            AutoScaleMode = AutoScaleMode.Font;
+
+            // --- Инструменты ---
+            var toolsPanel = new FlowLayoutPanel { Dock = DockStyle.Top, Height = 42, Padding = new Padding(8, 6, 8, 4), WrapContents = false };
+            var btnDuplicates = new Button { Text = "Поиск дублей...", Width = 140, Height = 28 };
+            var btnSearch = new Button { Text = "Поиск файлов...", Width = 140, Height = 28 };
+            var btnCompare = new Button { Text = "Сравнить архивы...", Width = 150, Height = 28 };
+            var btnGlobalExclusions = new Button { Text = "Исключения для всех пар...", Width = 200, Height = 28 };
+            btnDuplicates.Click += BtnDuplicates_Click;
+            btnSearch.Click += (s, e) => { using (var form = new FileSearchForm()) form.ShowDialog(this); };
+            btnCompare.Click += BtnCompareArchives_Click;
+            btnGlobalExclusions.Click += BtnGlobalExclusions_Click;
+            toolsPanel.Controls.AddRange(new Control[] { btnDuplicates, btnSearch, btnCompare, btnGlobalExclusions });
+
+            // --- Пары ---
+            var gbPairs = new GroupBox { Text = "Пары синхронизации", Dock = DockStyle.Top, Height = 320, Padding = new Padding(8) };
+            var pairButtons = new FlowLayoutPanel { Dock = DockStyle.Top, Height = 72, WrapContents = true };
+            var btnAddPair = new Button { Text = "Добавить пару...", Width = 140, Height = 28 };
+            btnRemovePair = new Button { Text = "Удалить пару", Width = 120, Height = 28 };
+            btnSubfolder = new Button { Text = "Подпапка...", Width = 110, Height = 28 };
+            btnPairExclusions = new Button { Text = "Исключения пары...", Width = 150, Height = 28 };
+            btnSync = new Button { Text = "Синхронизировать", Width = 150, Height = 28 };
+            btnSyncAll = new Button { Text = "Синхронизировать все", Width = 170, Height = 28 };
+            chkDelete = new CheckBox { Text = "Удалять лишнее в цели", Width = 190, Height = 28 };
+            chkArchive = new CheckBox { Text = "Цель — архив .zip", Width = 160, Height = 28 };
+            btnAddPair.Click += BtnAddPair_Click;
+            btnRemovePair.Click += BtnRemovePair_Click;
+            btnSubfolder.Click += BtnSubfolder_Click;
+            btnPairExclusions.Click += BtnPairExclusions_Click;
+            btnSync.Click += (s, e) => SyncPairs(new List<SyncPair> { SelectedPair });
+            btnSyncAll.Click += (s, e) => SyncPairs(_config.Pairs.ToList());
+            chkDelete.CheckedChanged += (s, e) => ChangeSelectedPair(p => p.DeleteEnabled = chkDelete.Checked);
+            chkArchive.CheckedChanged += (s, e) => ChangeSelectedPair(p => p.TargetIsArchive = chkArchive.Checked);
+            pairButtons.Controls.AddRange(new Control[] { btnAddPair, btnRemovePair, btnSubfolder, btnPairExclusions, chkDelete, chkArchive, btnSync, btnSyncAll });
+
+            listPairs = new ListView
+            {
+                Dock = DockStyle.Fill,
+                View = View.Details,
+                FullRowSelect = true,
+                GridLines = true,
+                MultiSelect = false,
+                HideSelection = false
+            };
+            listPairs.Columns.Add("Источник", 330);
+            listPairs.Columns.Add("Папка-приёмник", 300);
+            listPairs.Columns.Add("Подпапка / архив", 170);
+            listPairs.Columns.Add("Удаление", 130);
+            listPairs.Columns.Add("Своих масок", 100, HorizontalAlignment.Right);
+            listPairs.SelectedIndexChanged += (s, e) => UpdatePairControls();
+            ListViewHeaderStyler.Apply(listPairs);
+            gbPairs.Controls.Add(listPairs);
+            gbPairs.Controls.Add(pairButtons);
+
+            lblStatus = new Label { Dock = DockStyle.Bottom, Height = 26, Padding = new Padding(8, 0, 8, 0), TextAlign = ContentAlignment.MiddleLeft, ForeColor = SystemColors.GrayText };
+
+            Controls.Add(gbPairs);
+            Controls.Add(toolsPanel);
+            Controls.Add(lblStatus);
+        }
+
+        /// <summary>
+        /// Автоочистка корзин _deleted_ при запуске, если она включена в DeletedCleanupDialog:
+        /// те же корни, что и у кнопки «Очистка корзины...» окна «Поиск дублей».
+        /// </summary>
+        public static void CleanupDeletedAtStart(SyncConfig config)
+        {
+            if (!config.AutoCleanupDeleted) return;
+            var result = DeletedFolderCleaner.Clean(DuplicateFinderForm.GetCleanupRoots(config, null), config.DeletedRetentionDays);
+            config.LastDeletedCleanup = DateTime.Now;
+            Logger.LogInfo("Автоочистка _deleted_ при запуске: удалено=" + result.FoldersDeleted + ", ошибок=" + result.Errors);
+        }
+
+        /// <summary>
+        /// Раскладывает записи двух архивов: только в первом, только во втором, изменённые
+        /// (тот же путь, другой размер или время изменения) и число одинаковых.
+        /// </summary>
+        public static (List<string> onlyIn1, List<string> onlyIn2, List<string> changed, int same) CompareArchives(
+            List<ArchiveEntryInfo> entries1, List<ArchiveEntryInfo> entries2)
+        {
+            var second = new Dictionary<string, ArchiveEntryInfo>();
+            foreach (var entry in entries2) second[entry.EntryKey] = entry;
+
+            var onlyIn1 = new List<string>();
+            var changed = new List<string>();
+            int same = 0;
+            foreach (var entry in entries1)
+            {
+                if (!second.TryGetValue(entry.EntryKey, out var other)) onlyIn1.Add(entry.EntryKey);
+                else if (other.Size != entry.Size || other.LastModified != entry.LastModified) changed.Add(entry.EntryKey);
+                else same++;
+            }
+            var first = new HashSet<string>(entries1.Select(e => e.EntryKey));
+            var onlyIn2 = entries2.Select(e => e.EntryKey).Where(k => !first.Contains(k)).ToList();
+            return (onlyIn1, onlyIn2, changed, same);
+        }
+
+        private void SaveConfig()
+        {
+            try { _config.Save(_configPath); }
+            catch (Exception ex) { Logger.LogError("Не удалось сохранить конфиг", ex); }
+        }
+
+        // -------------------------------------------------------
+        // Пары
+        // -------------------------------------------------------
+
+        private SyncPair SelectedPair => listPairs.SelectedItems.Count > 0 ? listPairs.SelectedItems[0].Tag as SyncPair : null;
+
+        private void RefreshPairs()
+        {
+            var selected = SelectedPair;
+            listPairs.BeginUpdate();
+            listPairs.Items.Clear();
+            foreach (var pair in _config.Pairs)
+            {
+                var item = new ListViewItem(pair.SourcePath) { Tag = pair };
+                item.SubItems.Add(pair.TargetPath);
+                item.SubItems.Add(_engine.GetSubfolderName(pair) + (pair.TargetIsArchive ? ".zip" : ""));
+                item.SubItems.Add(pair.DeleteEnabled ? "удалять лишнее" : "без удаления");
+                item.SubItems.Add((pair.Exclusions?.Count ?? 0).ToString());
+                listPairs.Items.Add(item);
+                item.Selected = pair == selected;
+            }
+            listPairs.EndUpdate();
+            UpdatePairControls();
+        }
+
+        private void UpdatePairControls()
+        {
+            var pair = SelectedPair;
+            foreach (var control in new Control[] { btnRemovePair, btnSubfolder, btnPairExclusions, btnSync, chkDelete, chkArchive })
+                control.Enabled = pair != null;
+            _showingPair = true;
+            chkDelete.Checked = pair != null && pair.DeleteEnabled;
+            chkArchive.Checked = pair != null && pair.TargetIsArchive;
+            _showingPair = false;
+        }
+
+        /// <summary>Пары добавлены, удалены или изменены: сохранить и показать заново.</summary>
+        private void PairsChanged()
+        {
+            SaveConfig();
+            RefreshPairs();
+        }
+
+        private void ChangeSelectedPair(Action<SyncPair> change)
+        {
+            var pair = SelectedPair;
+            if (_showingPair || pair == null) return;
+            change(pair);
+            PairsChanged();
+        }
+
+        private string PickFolder(string description)
+        {
+            using (var dlg = new FolderBrowserDialog { Description = description })
+                return dlg.ShowDialog(this) == DialogResult.OK ? dlg.SelectedPath : null;
+        }
+
+        private void BtnAddPair_Click(object sender, EventArgs e)
+        {
+            string source = PickFolder("Исходная папка пары");
+            if (source == null) return;
+            string target = PickFolder("Папка-приёмник: в ней будет подпапка или архив пары");
+            if (target == null) return;
+
+            var pair = new SyncPair { SourcePath = source, TargetPath = target };
+            var type = ProjectDetector.Detect(source);
+            if (type != ProjectType.None)
+            {
+                using (var dlg = new AutoExclusionDialog(type, ProjectDetector.GetServiceFolders(type), ProjectDetector.GetImportantFolders(type)))
+                {
+                    dlg.ShowDialog(this);
+                    if (dlg.ApplyExclusions) pair.Exclusions = dlg.SelectedExclusions;
+                }
+            }
+            _config.Pairs.Add(pair);
+            Logger.LogInfo("Добавлена пара: \"" + source + "\" → \"" + target + "\"");
+            PairsChanged();
+        }
+
+        private void BtnRemovePair_Click(object sender, EventArgs e)
+        {
+            var pair = SelectedPair;
+            if (pair == null) return;
+            if (MessageBox.Show("Удалить пару \"" + pair.SourcePath + "\"?\n\nФайлы в цели не удаляются.", "Подтверждение",
+                    MessageBoxButtons.YesNo, MessageBoxIcon.Question) != DialogResult.Yes)
+                return;
+            _config.Pairs.Remove(pair);
+            Logger.LogInfo("Удалена пара: \"" + pair.SourcePath + "\"");
+            PairsChanged();
+        }
+
+        private void BtnSubfolder_Click(object sender, EventArgs e)
+        {
+            var pair = SelectedPair;
+            if (pair == null) return;
+            using (var dlg = new InputDialog("Подпапка пары", "Имя подпапки или архива в цели (пусто — имя исходной папки):", pair.SubfolderName))
+            {
+                if (dlg.ShowDialog(this) != DialogResult.OK) return;
+                pair.SubfolderName = string.IsNullOrWhiteSpace(dlg.InputText) ? null : dlg.InputText.Trim();
+            }
+            PairsChanged();
+        }
+
+        private void BtnPairExclusions_Click(object sender, EventArgs e)
+        {
+            var pair = SelectedPair;
+            if (pair == null) return;
+            using (var form = new ExclusionEditorForm(_config, pair))
+            {
+                if (form.ShowDialog(this) != DialogResult.OK) return;
+            }
+            PairsChanged();
+        }
+
+        private void BtnGlobalExclusions_Click(object sender, EventArgs e)
+        {
+            using (var form = new ExclusionEditorForm(_config))
+            {
+                if (form.ShowDialog(this) != DialogResult.OK) return;
+            }
+            _engine.SetGlobalExclusions(_config.Exclusions);
+            SaveConfig();
+        }
+
+        private async void SyncPairs(List<SyncPair> pairs)
+        {
+            btnSync.Enabled = btnSyncAll.Enabled = false;
+            lblStatus.Text = "Синхронизация...";
+            var errors = new List<string>();
+            foreach (var pair in pairs)
+            {
+                try
+                {
+                    await Task.Run(() => _engine.FullSync(pair));
+                    Logger.LogInfo("Синхронизирована пара: \"" + pair.SourcePath + "\" → \"" + pair.TargetPath + "\"");
+                }
+                catch (Exception ex)
+                {
+                    Logger.LogError("Ошибка синхронизации пары: " + pair.SourcePath, ex);
+                    errors.Add(pair.SourcePath + ": " + ex.Message);
+                }
+            }
+            lblStatus.Text = "Синхронизировано пар: " + (pairs.Count - errors.Count) + " из " + pairs.Count +
+                             (errors.Count > 0 ? ", с ошибками: " + errors.Count : "") + " (" + DateTime.Now.ToString("HH:mm:ss") + ")";
+            btnSyncAll.Enabled = true;
+            UpdatePairControls();
+            if (errors.Count > 0)
+                MessageBox.Show(string.Join("\n", errors), "Ошибка синхронизации", MessageBoxButtons.OK, MessageBoxIcon.Error);
+        }
+
+        // -------------------------------------------------------
+        // Инструменты
+        // -------------------------------------------------------
+
+        private void BtnDuplicates_Click(object sender, EventArgs e)
+        {
+            using (var form = new DuplicateFinderForm(SelectedPair?.SourcePath, _config, _configPath))
+                form.ShowDialog(this);
+            // Окно поиска дублей запоминает в конфиге свой размер и положение.
+            SaveConfig();
+        }
+
+        private void BtnCompareArchives_Click(object sender, EventArgs e)
+        {
+            string first = PickArchive("Первый архив");
+            if (first == null) return;
+            string second = PickArchive("Второй архив");
+            if (second == null) return;
+            try
+            {
+                var (onlyIn1, onlyIn2, changed, same) = CompareArchives(ArchiveHelper.ReadEntries(first), ArchiveHelper.ReadEntries(second));
+                Logger.LogInfo("Сравнение архивов \"" + first + "\" и \"" + second + "\": только в 1=" + onlyIn1.Count +
+                               ", только в 2=" + onlyIn2.Count + ", изменено=" + changed.Count + ", одинаково=" + same);
+                using (var form = new ArchiveCompareForm(first, second, onlyIn1, onlyIn2, changed, same))
+                    form.ShowDialog(this);
+            }
+            catch (Exception ex)
+            {
+                Logger.LogError("Ошибка сравнения архивов", ex);
+                MessageBox.Show("Ошибка: " + ex.Message, "Ошибка", MessageBoxButtons.OK, MessageBoxIcon.Error);
+            }
+        }
+
+        private string PickArchive(string title)
+        {
+            using (var dlg = new OpenFileDialog
+            {
+                Title = title,
+                Filter = "Архивы|*.zip;*.7z;*.rar;*.tar;*.gz;*.tgz;*.bz2;*.tbz;*.xz;*.txz|Все файлы|*.*"
+            })
+                return dlg.ShowDialog(this) == DialogResult.OK ? dlg.FileName : null;
+        }
+    }
+}

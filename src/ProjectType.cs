@@ -1,0 +1,9 @@
+namespace OneWaySync
+{
+    public enum ProjectType
+    {
+        None,
+        Unity,
+        VisualStudio
+    }
+}

@@ -1,0 +1,8 @@
+namespace OneWaySync
+{
+    public enum SearchMatchType
+    {
+        Full,
+        Partial
+    }
+}

@@ -1,0 +1,10 @@
+namespace OneWaySync
+{
+    public enum TrackedStatus
+    {
+        Tracked,
+        Modified,
+        NotFound,
+        Error
+    }
+}
