@@ -4,7 +4,6 @@ namespace OneWaySync
     {
         Copies,
         LocalCopies,
-        Versions,
-        Updated
+        Versions
     }
 }

@@ -83,9 +83,9 @@ namespace OneWaySync
             foreach (var group in allCopyGroups)
             {
                 var uniqueFolders = group.Files.Select(f => f.Folder).Distinct().Count();
-                // A group spanning several relative folders is treated as an updated file spread
-                // across the tree, not as local copies.
-                group.Kind = uniqueFolders > 1 ? DuplicateKind.Updated : DuplicateKind.Copies;
+                // A group spanning several relative folders holds copies spread across the tree;
+                // a group inside one folder holds local copies.
+                group.Kind = uniqueFolders > 1 ? DuplicateKind.Copies : DuplicateKind.LocalCopies;
 
                 if (uniqueFolders > 1)
                     crossFolderCopyGroups.Add(group);

@@ -90,6 +90,7 @@ namespace OneWaySync
             searchPanel.Controls.Add(chkMatchCase);
             searchPanel.Controls.Add(chkSearchFiles);
             searchPanel.Controls.Add(chkSearchDirs);
+            searchPanel.Controls.Add(chkSearchArchives);
             searchPanel.Controls.Add(lblMask);
 
             var statusPanel = new Panel { Dock = DockStyle.Top, Height = 28, Padding = new Padding(5, 0, 5, 5) };

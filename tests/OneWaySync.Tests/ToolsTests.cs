@@ -11,16 +11,25 @@ namespace OneWaySync.Tests
     public class ToolsTests
     {
         [Fact]
-        public void DuplicateScanner_GroupsNumberedCopiesInOneFolder()
+        public void DuplicateScanner_GivesLocalCopiesInOneFolderAndCopiesAcrossFolders()
         {
             using (var t = new TestFolder())
             {
                 t.Write("a.txt", "same");
                 t.Write("a (1).txt", "same");
+                t.Write("d1/x.txt", "xx");
+                t.Write("d2/x.txt", "xx");
                 t.Write("other.txt", "x");
-                var groups = new DuplicateScanner().Scan(t.Root, false, null, CancellationToken.None);
-                var group = Assert.Single(groups);
-                Assert.Equal(new[] { "a (1).txt", "a.txt" }, group.Files.Select(f => f.FileName).OrderBy(n => n));
+
+                var groups = new DuplicateScanner().Scan(t.Root, true, null, CancellationToken.None);
+                var local = Assert.Single(groups, g => g.Kind == DuplicateKind.LocalCopies);
+                Assert.Equal(new[] { "a (1).txt", "a.txt" }, local.Files.Select(f => f.FileName).OrderBy(n => n));
+                var copies = Assert.Single(groups, g => g.Kind == DuplicateKind.Copies);
+                Assert.Equal(new[] { "d1", "d2" }, copies.Files.Select(f => f.Folder).OrderBy(n => n));
+                Assert.Equal(2, groups.Count);
+
+                // Without cross-folder search only the local copies are reported.
+                Assert.Equal(DuplicateKind.LocalCopies, Assert.Single(new DuplicateScanner().Scan(t.Root, false, null, CancellationToken.None)).Kind);
             }
         }
 
