@@ -9,7 +9,8 @@ using System.Windows.Forms;
 namespace OneWaySync
 {
     /// <summary>
-    /// Главное окно: пары синхронизации, их исключения и инструменты.
+    /// Главное окно: пары синхронизации, их исключения, инструменты и отслеживаемые
+    /// файлы и папки с их версиями.
     /// Конфиг сохраняется после каждого изменения и при закрытии.
     /// </summary>
     public class MainForm : Form
@@ -27,6 +28,8 @@ namespace OneWaySync
         private Button btnPairExclusions;
         private CheckBox chkDelete;
         private CheckBox chkArchive;
+        private ListView listTracked;
+        private ListView listVersions;
         private Label lblStatus;
         // Пока флажки показывают выбранную пару, их CheckedChanged ничего не меняет.
         private bool _showingPair;
@@ -44,7 +47,19 @@ namespace OneWaySync
             CleanupDeletedAtStart(_config);
             SaveConfig();
             RefreshPairs();
-            _tracked.Start();
+            RefreshTracked();
+            // Событие приходит и из потоков таймеров и watcher'ов — переносим в поток окна.
+            _tracked.TrackedFileChanged += () =>
+            {
+                if (IsHandleCreated && !IsDisposed)
+                    BeginInvoke(new Action(() =>
+                    {
+                        RefreshTracked();
+                        SaveConfig();
+                    }));
+            };
+            // Запуск после создания окна: первое событие проверки уже будет куда доставить.
+            Load += (s, e) => _tracked.Start();
             FormClosed += (s, e) =>
             {
                 _tracked.Dispose();
@@ -75,7 +90,7 @@ namespace OneWaySync
             toolsPanel.Controls.AddRange(new Control[] { btnDuplicates, btnSearch, btnCompare, btnGlobalExclusions });
 
             // --- Пары ---
-            var gbPairs = new GroupBox { Text = "Пары синхронизации", Dock = DockStyle.Top, Height = 320, Padding = new Padding(8) };
+            var gbPairs = new GroupBox { Text = "Пары синхронизации", Dock = DockStyle.Top, Height = 260, Padding = new Padding(8) };
             var pairButtons = new FlowLayoutPanel { Dock = DockStyle.Top, Height = 72, WrapContents = true };
             var btnAddPair = new Button { Text = "Добавить пару...", Width = 140, Height = 28 };
             btnRemovePair = new Button { Text = "Удалить пару", Width = 120, Height = 28 };
@@ -114,8 +129,58 @@ namespace OneWaySync
             gbPairs.Controls.Add(listPairs);
             gbPairs.Controls.Add(pairButtons);
 
+            // --- Отслеживаемые файлы и папки ---
+            var gbTracked = new GroupBox { Text = "Отслеживаемые файлы и папки", Dock = DockStyle.Fill, Padding = new Padding(8) };
+            var trackedButtons = new FlowLayoutPanel { Dock = DockStyle.Top, Height = 72, WrapContents = true };
+            var btnTrackFile = new Button { Text = "Отслеживать файл...", Width = 160, Height = 28 };
+            var btnTrackFolder = new Button { Text = "Отслеживать папку...", Width = 170, Height = 28 };
+            var btnSaveVersion = new Button { Text = "Сохранить версию...", Width = 160, Height = 28 };
+            var btnRestore = new Button { Text = "Восстановить версию...", Width = 180, Height = 28 };
+            var btnJournal = new Button { Text = "Журнал изменений", Width = 150, Height = 28 };
+            var btnProtect = new Button { Text = "Защита вкл/выкл", Width = 140, Height = 28 };
+            var btnUntrack = new Button { Text = "Прекратить отслеживание", Width = 190, Height = 28 };
+            var btnCleanup = new Button { Text = "Очистить старые версии...", Width = 200, Height = 28 };
+            btnTrackFile.Click += BtnTrackFile_Click;
+            btnTrackFolder.Click += BtnTrackFolder_Click;
+            btnSaveVersion.Click += BtnSaveVersion_Click;
+            btnRestore.Click += BtnRestore_Click;
+            btnJournal.Click += BtnJournal_Click;
+            btnProtect.Click += (s, e) =>
+            {
+                ToggleProtection(SelectedTracked, SelectedVersion);
+                SaveConfig();
+                RefreshTracked();
+            };
+            btnUntrack.Click += BtnUntrack_Click;
+            btnCleanup.Click += BtnCleanup_Click;
+            trackedButtons.Controls.AddRange(new Control[] { btnTrackFile, btnTrackFolder, btnSaveVersion, btnRestore, btnJournal, btnProtect, btnUntrack, btnCleanup });
+
+            var trackedSplit = new SplitContainer { Dock = DockStyle.Fill, Orientation = Orientation.Vertical, Width = 1060, SplitterDistance = 560 };
+            listTracked = new ListView { Dock = DockStyle.Fill, View = View.Details, FullRowSelect = true, GridLines = true, MultiSelect = false, HideSelection = false };
+            listTracked.Columns.Add("Тип", 50);
+            listTracked.Columns.Add("Источник", 140);
+            listTracked.Columns.Add("Папка приёма", 110);
+            listTracked.Columns.Add("Статус", 95);
+            listTracked.Columns.Add("Версий", 55, HorizontalAlignment.Right);
+            listTracked.Columns.Add("Последняя версия", 115);
+            listTracked.Columns.Add("Защита", 60);
+            listTracked.SelectedIndexChanged += (s, e) => RefreshVersions();
+            ListViewHeaderStyler.Apply(listTracked);
+            listVersions = new ListView { Dock = DockStyle.Fill, View = View.Details, FullRowSelect = true, GridLines = true, MultiSelect = false, HideSelection = false };
+            listVersions.Columns.Add("№", 35, HorizontalAlignment.Right);
+            listVersions.Columns.Add("Сохранена", 130);
+            listVersions.Columns.Add("Комментарий", 150);
+            listVersions.Columns.Add("Размер", 70, HorizontalAlignment.Right);
+            listVersions.Columns.Add("Отметки", 110);
+            ListViewHeaderStyler.Apply(listVersions);
+            trackedSplit.Panel1.Controls.Add(listTracked);
+            trackedSplit.Panel2.Controls.Add(listVersions);
+            gbTracked.Controls.Add(trackedSplit);
+            gbTracked.Controls.Add(trackedButtons);
+
             lblStatus = new Label { Dock = DockStyle.Bottom, Height = 26, Padding = new Padding(8, 0, 8, 0), TextAlign = ContentAlignment.MiddleLeft, ForeColor = SystemColors.GrayText };
 
+            Controls.Add(gbTracked);
             Controls.Add(gbPairs);
             Controls.Add(toolsPanel);
             Controls.Add(lblStatus);
@@ -220,6 +285,13 @@ namespace OneWaySync
                 return dlg.ShowDialog(this) == DialogResult.OK ? dlg.SelectedPath : null;
         }
 
+        /// <summary>Строка из InputDialog; null — пользователь отказался.</summary>
+        private string AskText(string title, string prompt, string defaultText)
+        {
+            using (var dlg = new InputDialog(title, prompt, defaultText))
+                return dlg.ShowDialog(this) == DialogResult.OK ? dlg.InputText ?? "" : null;
+        }
+
         private void BtnAddPair_Click(object sender, EventArgs e)
         {
             string source = PickFolder("Исходная папка пары");
@@ -258,11 +330,9 @@ namespace OneWaySync
         {
             var pair = SelectedPair;
             if (pair == null) return;
-            using (var dlg = new InputDialog("Подпапка пары", "Имя подпапки или архива в цели (пусто — имя исходной папки):", pair.SubfolderName))
-            {
-                if (dlg.ShowDialog(this) != DialogResult.OK) return;
-                pair.SubfolderName = string.IsNullOrWhiteSpace(dlg.InputText) ? null : dlg.InputText.Trim();
-            }
+            string name = AskText("Подпапка пары", "Имя подпапки или архива в цели (пусто — имя исходной папки):", pair.SubfolderName);
+            if (name == null) return;
+            pair.SubfolderName = string.IsNullOrWhiteSpace(name) ? null : name.Trim();
             PairsChanged();
         }
 
@@ -311,6 +381,205 @@ namespace OneWaySync
             UpdatePairControls();
             if (errors.Count > 0)
                 MessageBox.Show(string.Join("\n", errors), "Ошибка синхронизации", MessageBoxButtons.OK, MessageBoxIcon.Error);
+        }
+
+        // -------------------------------------------------------
+        // Отслеживаемые файлы и папки
+        // -------------------------------------------------------
+
+        private object SelectedTracked => listTracked.SelectedItems.Count > 0 ? listTracked.SelectedItems[0].Tag : null;
+
+        private object SelectedVersion => listVersions.SelectedItems.Count > 0 ? listVersions.SelectedItems[0].Tag : null;
+
+        private void RefreshTracked()
+        {
+            var selected = SelectedTracked;
+            listTracked.BeginUpdate();
+            listTracked.Items.Clear();
+            foreach (var f in _tracked.GetAll())
+                AddTrackedRow(f, "файл", f.SourcePath, f.ReceiveFolder, f.Status, f.Versions.Count, f.LastVersionAt, f.IsProtected, selected);
+            foreach (var f in _tracked.GetAllFolders())
+                AddTrackedRow(f, "папка", f.SourcePath, f.ReceiveFolder, f.Status, f.Versions.Count, f.LastVersionAt, f.IsProtected, selected);
+            listTracked.EndUpdate();
+            RefreshVersions();
+        }
+
+        private void AddTrackedRow(object entry, string kind, string source, string receive, TrackedStatus status,
+            int versions, DateTime lastVersion, bool isProtected, object selected)
+        {
+            var item = new ListViewItem(kind) { Tag = entry };
+            item.SubItems.Add(source);
+            item.SubItems.Add(receive);
+            item.SubItems.Add(StatusText(status));
+            item.SubItems.Add(versions.ToString());
+            item.SubItems.Add(lastVersion == DateTime.MinValue ? "" : lastVersion.ToString("yyyy-MM-dd HH:mm"));
+            item.SubItems.Add(isProtected ? "да" : "");
+            listTracked.Items.Add(item);
+            item.Selected = entry == selected;
+        }
+
+        private static string StatusText(TrackedStatus status)
+        {
+            switch (status)
+            {
+                case TrackedStatus.Tracked: return "без изменений";
+                case TrackedStatus.Modified: return "изменён";
+                case TrackedStatus.NotFound: return "не найден";
+                default: return "ошибка";
+            }
+        }
+
+        private void RefreshVersions()
+        {
+            listVersions.BeginUpdate();
+            listVersions.Items.Clear();
+            var entry = SelectedTracked;
+            if (entry is TrackedFile file)
+                foreach (var v in file.Versions)
+                    AddVersionRow(v, v.Number, v.SavedAt, v.Comment, v.Size, v.IsInitial, v.IsProtected);
+            else if (entry is TrackedFolder folder)
+                foreach (var v in folder.Versions)
+                    AddVersionRow(v, v.Number, v.SavedAt, v.Comment, v.Size, v.IsInitial, v.IsProtected);
+            listVersions.EndUpdate();
+        }
+
+        private void AddVersionRow(object version, int number, DateTime savedAt, string comment, long size, bool isInitial, bool isProtected)
+        {
+            var item = new ListViewItem(number.ToString()) { Tag = version };
+            item.SubItems.Add(savedAt.ToString("yyyy-MM-dd HH:mm:ss"));
+            item.SubItems.Add(comment);
+            item.SubItems.Add(size.ToString("N0"));
+            item.SubItems.Add(string.Join(", ", new[] { isInitial ? "начальная" : null, isProtected ? "защищена" : null }.Where(m => m != null)));
+            listVersions.Items.Add(item);
+        }
+
+        /// <summary>
+        /// Защита от очистки: выбрана версия — переключается она, иначе — сама запись.
+        /// </summary>
+        public static void ToggleProtection(object entry, object version)
+        {
+            if (version is FileVersion fileVersion) fileVersion.IsProtected = !fileVersion.IsProtected;
+            else if (version is FolderVersion folderVersion) folderVersion.IsProtected = !folderVersion.IsProtected;
+            else if (entry is TrackedFile file) file.IsProtected = !file.IsProtected;
+            else if (entry is TrackedFolder folder) folder.IsProtected = !folder.IsProtected;
+        }
+
+        /// <summary>Ошибки (например, файл не найден) показываются, а не выбрасываются.</summary>
+        private void RunTracked(Action action)
+        {
+            try { action(); }
+            catch (Exception ex)
+            {
+                Logger.LogError("Ошибка отслеживания", ex);
+                MessageBox.Show("Ошибка: " + ex.Message, "Ошибка", MessageBoxButtons.OK, MessageBoxIcon.Error);
+            }
+        }
+
+        private void BtnTrackFile_Click(object sender, EventArgs e)
+        {
+            string file;
+            using (var dlg = new OpenFileDialog { Title = "Файл для отслеживания" })
+            {
+                if (dlg.ShowDialog(this) != DialogResult.OK) return;
+                file = dlg.FileName;
+            }
+            string receive = PickFolder("Папка приёма: текущая копия и версии файла");
+            if (receive == null) return;
+            RunTracked(() => _tracked.AddFile(file, receive));
+        }
+
+        private void BtnTrackFolder_Click(object sender, EventArgs e)
+        {
+            string folder = PickFolder("Папка для отслеживания");
+            if (folder == null) return;
+            string receive = PickFolder("Папка приёма: версии папки (ZIP) и журнал изменений");
+            if (receive == null) return;
+            RunTracked(() => _tracked.AddFolder(folder, receive));
+        }
+
+        private void BtnSaveVersion_Click(object sender, EventArgs e)
+        {
+            var entry = SelectedTracked;
+            if (entry == null) return;
+            string comment = AskText("Сохранить версию", "Комментарий к версии:", "");
+            if (comment == null) return;
+            RunTracked(() =>
+            {
+                if (entry is TrackedFile file) _tracked.SaveVersion(file, comment);
+                else _tracked.SaveFolderVersion((TrackedFolder)entry, comment);
+            });
+        }
+
+        private void BtnRestore_Click(object sender, EventArgs e)
+        {
+            var entry = SelectedTracked;
+            var version = SelectedVersion;
+            if (entry == null || version == null) return;
+            var answer = MessageBox.Show("Сохранить текущее состояние как новую версию перед восстановлением?",
+                "Восстановление версии", MessageBoxButtons.YesNoCancel, MessageBoxIcon.Question);
+            if (answer == DialogResult.Cancel) return;
+            string comment = AskText("Восстановление версии", "Комментарий к восстановлению:", "");
+            if (comment == null) return;
+            bool saveCurrent = answer == DialogResult.Yes;
+            RunTracked(() =>
+            {
+                if (entry is TrackedFile file) _tracked.RestoreVersion(file, (FileVersion)version, saveCurrent, comment);
+                else _tracked.RestoreFolderVersion((TrackedFolder)entry, (FolderVersion)version, saveCurrent, comment);
+            });
+        }
+
+        private void BtnJournal_Click(object sender, EventArgs e)
+        {
+            if (!(SelectedTracked is TrackedFolder folder)) return;
+            string journal = _tracked.ReadChangedFilesLog(folder);
+            using (var form = new Form { Text = "Журнал изменений: " + folder.SourcePath, Width = 800, Height = 500, StartPosition = FormStartPosition.CenterParent, Font = Font })
+            {
+                form.Controls.Add(new TextBox
+                {
+                    Dock = DockStyle.Fill, Multiline = true, ReadOnly = true, WordWrap = false, ScrollBars = ScrollBars.Both,
+                    Text = journal.Length > 0 ? journal : "(журнал пуст)"
+                });
+                form.ShowDialog(this);
+            }
+        }
+
+        private void BtnUntrack_Click(object sender, EventArgs e)
+        {
+            var entry = SelectedTracked;
+            if (entry == null) return;
+            if (MessageBox.Show("Прекратить отслеживание?\n\nКопии и версии в папке приёма остаются.", "Подтверждение",
+                    MessageBoxButtons.YesNo, MessageBoxIcon.Question) != DialogResult.Yes)
+                return;
+            if (entry is TrackedFile file) _tracked.RemoveTracking(file);
+            else _tracked.RemoveFolderTracking((TrackedFolder)entry);
+        }
+
+        private void BtnCleanup_Click(object sender, EventArgs e)
+        {
+            string text = AskText("Очистка старых версий", "Удалить версии старше (дней):", "30");
+            if (text == null) return;
+            if (!int.TryParse(text.Trim(), out int days) || days < 0)
+            {
+                MessageBox.Show("Введите число дней.", "Очистка старых версий", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+                return;
+            }
+            var files = _tracked.PreviewCleanup(days);
+            var folders = _tracked.PreviewFolderCleanup(days);
+            int count = files.VersionsDeleted + folders.VersionsDeleted;
+            if (count == 0)
+            {
+                MessageBox.Show("Нет версий старше " + days + " дн. Начальные и защищённые версии не удаляются.",
+                    "Очистка старых версий", MessageBoxButtons.OK, MessageBoxIcon.Information);
+                return;
+            }
+            if (MessageBox.Show("Будет удалено версий: " + count + " (записей: " + (files.FilesProcessed + folders.FilesProcessed) +
+                    ", байт: " + (files.BytesFreed + folders.BytesFreed).ToString("N0") + ").\nНачальные и защищённые версии не удаляются. Продолжить?",
+                    "Очистка старых версий", MessageBoxButtons.YesNo, MessageBoxIcon.Question) != DialogResult.Yes)
+                return;
+            var fileResult = _tracked.ExecuteCleanup(days);
+            var folderResult = _tracked.ExecuteFolderCleanup(days);
+            MessageBox.Show("Удалено версий: " + (fileResult.VersionsDeleted + folderResult.VersionsDeleted) +
+                ". Ошибок: " + (fileResult.Errors + folderResult.Errors) + ".", "Очистка старых версий", MessageBoxButtons.OK, MessageBoxIcon.Information);
         }
 
         // -------------------------------------------------------

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.IO.Compression;
+using System.Linq;
 using Xunit;
 
 namespace OneWaySync.Tests
@@ -66,6 +67,54 @@ namespace OneWaySync.Tests
                 Assert.Equal(ProjectType.VisualStudio, ProjectDetector.Detect(t.PathOf("app")));
                 Assert.Equal(ExclusionMatcher.GetVsMasks(), ProjectDetector.GetServiceFolders(ProjectType.VisualStudio).ConvertAll(i => i.Mask));
             }
+        }
+
+        [Fact]
+        public void TrackedChangeFromWorkerThread_RefreshesTheWindowAndSavesTheConfig()
+        {
+            using (var t = new TestFolder())
+            {
+                string source = t.Write("work/a.txt", "changed while the program was closed");
+                string configPath = t.PathOf("config.xml");
+                var config = new SyncConfig();
+                config.TrackedFiles.Add(new TrackedFile { SourcePath = source, ReceiveFolder = t.PathOf("receive"), LastSeenSize = 1, Status = TrackedStatus.Tracked });
+                config.Save(configPath);
+
+                TrackedStatus? saved = null;
+                using (var form = new MainForm(configPath))
+                {
+                    // Start-up check runs on a worker thread and marks the file Modified.
+                    form.Show();
+                    var until = DateTime.Now.AddSeconds(20);
+                    while (DateTime.Now < until && saved != TrackedStatus.Modified)
+                    {
+                        System.Windows.Forms.Application.DoEvents();
+                        saved = SyncConfig.Load(configPath).TrackedFiles.FirstOrDefault()?.Status;
+                    }
+                    form.Close();
+                }
+                Assert.Equal(TrackedStatus.Modified, saved);
+                Assert.Equal("changed while the program was closed", File.ReadAllText(t.PathOf("receive/a.txt")));
+            }
+        }
+
+        [Fact]
+        public void ToggleProtection_FlipsTheSelectedVersionElseTheEntry()
+        {
+            var version = new FileVersion();
+            var file = new TrackedFile { Versions = { version } };
+            MainForm.ToggleProtection(file, version);
+            Assert.True(version.IsProtected);
+            Assert.False(file.IsProtected);
+
+            MainForm.ToggleProtection(file, null);
+            Assert.True(file.IsProtected);
+
+            var folder = new TrackedFolder();
+            var folderVersion = new FolderVersion();
+            MainForm.ToggleProtection(folder, folderVersion);
+            MainForm.ToggleProtection(folder, null);
+            Assert.True(folderVersion.IsProtected && folder.IsProtected);
         }
 
         private static string MakeZip(string path, DateTime time, params (string key, string text)[] entries)
