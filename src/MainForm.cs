@@ -19,6 +19,7 @@ namespace OneWaySync
         private readonly SyncConfig _config;
         private readonly SyncEngine _engine = new SyncEngine();
         private readonly TrackedFileManager _tracked;
+        private readonly List<PairWatcher> _watchers = new List<PairWatcher>();
 
         private ListView listPairs;
         private Button btnRemovePair;
@@ -59,10 +60,15 @@ namespace OneWaySync
                     }));
             };
             // Запуск после создания окна: первое событие проверки уже будет куда доставить.
-            Load += (s, e) => _tracked.Start();
+            Load += (s, e) =>
+            {
+                _tracked.Start();
+                RestartWatchers();
+            };
             FormClosed += (s, e) =>
             {
                 _tracked.Dispose();
+                foreach (var watcher in _watchers) watcher.Dispose();
                 SaveConfig();
             };
         }
@@ -264,11 +270,25 @@ namespace OneWaySync
             _showingPair = false;
         }
 
-        /// <summary>Пары добавлены, удалены или изменены: сохранить и показать заново.</summary>
+        /// <summary>Пары добавлены, удалены или изменены: сохранить, показать и следить заново.</summary>
         private void PairsChanged()
         {
             SaveConfig();
             RefreshPairs();
+            RestartWatchers();
+        }
+
+        /// <summary>По watcher'у на каждую пару — синхронизация в реальном времени.</summary>
+        private void RestartWatchers()
+        {
+            foreach (var watcher in _watchers) watcher.Dispose();
+            _watchers.Clear();
+            foreach (var pair in _config.Pairs)
+            {
+                var watcher = new PairWatcher(_engine, pair);
+                watcher.Start();
+                _watchers.Add(watcher);
+            }
         }
 
         private void ChangeSelectedPair(Action<SyncPair> change)

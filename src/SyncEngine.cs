@@ -479,7 +479,7 @@ namespace OneWaySync
         /// the top of the pair's subfolder. The prefix comparison ignores case, matching Windows
         /// path semantics.
         /// </summary>
-        private string GetRelativePath(string rootPath, string fullPath)
+        public string GetRelativePath(string rootPath, string fullPath)
         {
             if (string.IsNullOrEmpty(rootPath) || string.IsNullOrEmpty(fullPath))
                 return fullPath ?? "";
