@@ -44,8 +44,7 @@ namespace OneWaySync
             InitializeComponent();
             Icon = Properties.Resources.content_duplicate;
 
-            CleanupDeletedAtStart(_config);
-            SaveConfig();
+            if (CleanupDeletedAtStart(_config)) SaveConfig();
             RefreshPairs();
             RefreshTracked();
             // Событие приходит и из потоков таймеров и watcher'ов — переносим в поток окна.
@@ -195,12 +194,14 @@ namespace OneWaySync
         /// Автоочистка корзин _deleted_ при запуске, если она включена в DeletedCleanupDialog:
         /// те же корни, что и у кнопки «Очистка корзины...» окна «Поиск дублей».
         /// </summary>
-        public static void CleanupDeletedAtStart(SyncConfig config)
+        /// <returns>true, если очистка выполнялась (LastDeletedCleanup изменён).</returns>
+        public static bool CleanupDeletedAtStart(SyncConfig config)
         {
-            if (!config.AutoCleanupDeleted) return;
+            if (!config.AutoCleanupDeleted) return false;
             var result = DeletedFolderCleaner.Clean(DuplicateFinderForm.GetCleanupRoots(config, null), config.DeletedRetentionDays);
             config.LastDeletedCleanup = DateTime.Now;
             Logger.LogInfo("Автоочистка _deleted_ при запуске: удалено=" + result.FoldersDeleted + ", ошибок=" + result.Errors);
+            return true;
         }
 
         /// <summary>
