@@ -69,16 +69,18 @@ namespace OneWaySync
         {
             try
             {
-                // Переименование внутри папки-цели повторяется как есть. Исключённое старое имя
-                // (например, временный файл редактора) в цели не лежит — новое копируется.
-                if (_pair.DeleteEnabled && !_pair.TargetIsArchive && !IsExcluded(oldPath))
+                // Переименование внутри папки-цели повторяется как есть, если старое имя уже лежит
+                // в цели. Иначе (временный файл редактора, ещё не скопированный или исключённый;
+                // новое имя под маской) новое имя копируется, а старое удаляется из цели.
+                string oldTarget = _engine.GetTargetPath(_pair, oldPath);
+                if (_pair.DeleteEnabled && !_pair.TargetIsArchive && !IsExcluded(oldPath) && !IsExcluded(newPath) &&
+                    (LongPathHelper.FileExists(oldTarget) || LongPathHelper.DirectoryExists(oldTarget)))
                 {
-                    if (IsExcluded(newPath)) return;
-                    _engine.RenameFile(_engine.GetTargetPath(_pair, oldPath), _engine.GetTargetPath(_pair, newPath));
+                    _engine.RenameFile(oldTarget, _engine.GetTargetPath(_pair, newPath));
                     return;
                 }
                 Schedule(newPath, true);
-                // Старый ключ уходит из архива (его пути уже нет в источнике).
+                // Старое имя уходит из цели (его пути уже нет в источнике).
                 if (_pair.DeleteEnabled) Schedule(oldPath, false);
             }
             catch (Exception ex) { Logger.LogError("Ошибка переименования в паре: \"" + oldPath + "\" → \"" + newPath + "\"", ex); }

@@ -1,4 +1,6 @@
+using System;
 using System.IO.Compression;
+using System.Linq;
 
 namespace OneWaySync
 {
@@ -17,10 +19,12 @@ namespace OneWaySync
             }
         }
 
+        /// <summary>Удаляет запись с этим ключом и, если ключ — папка, все записи под "ключ/".</summary>
         public static void DeleteFile(string archivePath, string entryKey)
         {
             using (var archive = ZipFile.Open(LongPathHelper.ToLongPath(archivePath), ZipArchiveMode.Update))
-                archive.GetEntry(entryKey)?.Delete();
+                foreach (var entry in archive.Entries.Where(e => e.FullName == entryKey || e.FullName.StartsWith(entryKey + "/", StringComparison.Ordinal)).ToList())
+                    entry.Delete();
         }
     }
 }
