@@ -414,6 +414,7 @@ namespace OneWaySync
         private void RefreshTracked()
         {
             var selected = SelectedTracked;
+            var selectedVersion = SelectedVersion;
             listTracked.BeginUpdate();
             listTracked.Items.Clear();
             foreach (var f in _tracked.GetAll())
@@ -421,7 +422,7 @@ namespace OneWaySync
             foreach (var f in _tracked.GetAllFolders())
                 AddTrackedRow(f, "папка", f.SourcePath, f.ReceiveFolder, f.Status, f.Versions.Count, f.LastVersionAt, f.IsProtected, selected);
             listTracked.EndUpdate();
-            RefreshVersions();
+            RefreshVersions(selectedVersion);
         }
 
         private void AddTrackedRow(object entry, string kind, string source, string receive, TrackedStatus status,
@@ -449,21 +450,22 @@ namespace OneWaySync
             }
         }
 
-        private void RefreshVersions()
+        private void RefreshVersions(object selectedVersion = null)
         {
             listVersions.BeginUpdate();
             listVersions.Items.Clear();
             var entry = SelectedTracked;
             if (entry is TrackedFile file)
                 foreach (var v in file.Versions)
-                    AddVersionRow(v, v.Number, v.SavedAt, v.Comment, v.Size, v.IsInitial, v.IsProtected);
+                    AddVersionRow(v, v.Number, v.SavedAt, v.Comment, v.Size, v.IsInitial, v.IsProtected, selectedVersion);
             else if (entry is TrackedFolder folder)
                 foreach (var v in folder.Versions)
-                    AddVersionRow(v, v.Number, v.SavedAt, v.Comment, v.Size, v.IsInitial, v.IsProtected);
+                    AddVersionRow(v, v.Number, v.SavedAt, v.Comment, v.Size, v.IsInitial, v.IsProtected, selectedVersion);
             listVersions.EndUpdate();
         }
 
-        private void AddVersionRow(object version, int number, DateTime savedAt, string comment, long size, bool isInitial, bool isProtected)
+        private void AddVersionRow(object version, int number, DateTime savedAt, string comment, long size, bool isInitial, bool isProtected,
+            object selected)
         {
             var item = new ListViewItem(number.ToString()) { Tag = version };
             item.SubItems.Add(savedAt.ToString("yyyy-MM-dd HH:mm:ss"));
@@ -471,6 +473,7 @@ namespace OneWaySync
             item.SubItems.Add(size.ToString("N0"));
             item.SubItems.Add(string.Join(", ", new[] { isInitial ? "начальная" : null, isProtected ? "защищена" : null }.Where(m => m != null)));
             listVersions.Items.Add(item);
+            item.Selected = version == selected;
         }
 
         /// <summary>
