@@ -914,13 +914,13 @@ namespace OneWaySync
                 var group = new DuplicateGroup
                 {
                     BaseName = System.IO.Path.GetFileNameWithoutExtension(first.EntryName),
-                    Extension = first.Extension,
+                    Extension = System.IO.Path.GetExtension(first.EntryName).ToLowerInvariant(),
                     Kind = DuplicateKind.Copies,
                     Files = new System.Collections.Generic.List<DuplicateFile>(),
                     HasDifferentSizes = false
                 };
-                // Entries are sorted by archive path for a stable display order. They have no
-                // IsOriginal flag, so PopulateResultsAsync keeps the oldest.
+                // Entries are sorted by archive path for a stable display order. None of them is
+                // an original (DuplicateNumber is set), so PopulateResultsAsync keeps the oldest.
                 foreach (var e in g.OrderBy(x => x.ArchivePath))
                 {
                     group.Files.Add(new DuplicateFile
@@ -928,6 +928,7 @@ namespace OneWaySync
                         FileName = e.EntryName,
                         Folder = "[архив] " + e.ArchivePath + " / " + e.EntryFolder,
                         FullPath = e.VirtualPath,
+                        DuplicateNumber = 0,
                         Size = e.Size,
                         Created = e.LastModified,
                         Modified = e.LastModified,

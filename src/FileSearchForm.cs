@@ -15,6 +15,8 @@ namespace OneWaySync
         private readonly List<FileSearchResult> _partialMatches = new List<FileSearchResult>();
         private readonly HashSet<string> _fullMatchFolders = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         private readonly HashSet<string> _partialMatchFolders = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+        // Записи в архивах из последнего поиска (null — архивы не просматривались).
+        private List<ArchiveEntryInfo> _archiveMatches;
 
         private TextBox txtPath;
         private Button btnBrowse;
@@ -300,6 +302,7 @@ namespace OneWaySync
             _partialMatches.Clear();
             _fullMatchFolders.Clear();
             _partialMatchFolders.Clear();
+            _archiveMatches = null;
             _showPartial = false;
             _isSearching = true;
             _totalScanned = 0;
@@ -365,7 +368,6 @@ namespace OneWaySync
 
                 // Фаза 2 (опционально): обход архивов.
                 bool includeArchives = chkSearchArchives.Checked;
-                List<ArchiveEntryInfo> archiveMatches = null;
                 // filesLocal only makes SearchInsideArchives skip entries with an empty name;
                 // directory entries are not filtered apart from that.
                 if (includeArchives && (searchFiles || searchDirs))
@@ -377,26 +379,16 @@ namespace OneWaySync
                     // The same token is passed to Task.Run and checked inside the loop, so
                     // cancelling either stops the task before it starts or throws
                     // OperationCanceledException between archives, which lands in the catch below.
-                    archiveMatches = await Task.Run(() => SearchInsideArchives(root, queryLocal, matchCaseLocal, filesLocal, _cts.Token), _cts.Token);
+                    _archiveMatches = await Task.Run(() => SearchInsideArchives(root, queryLocal, matchCaseLocal, filesLocal, _cts.Token), _cts.Token);
                 }
 
                 // Results are added to the list only after both phases are done, so a cancelled
                 // search leaves the list empty.
                 PopulateResults();
-                if (archiveMatches != null)
-                {
-                    listResults.BeginUpdate();
-                    try
-                    {
-                        foreach (var el in archiveMatches)
-                            AddArchiveResultItem(el);
-                    }
-                    finally { listResults.EndUpdate(); }
-                }
                 UpdateTreeHighlight();
                 UpdateButtons();
 
-                int archiveCount = archiveMatches?.Count ?? 0;
+                int archiveCount = _archiveMatches?.Count ?? 0;
                 // Archive matches are counted only for the "nothing found" test; they are not
                 // added to _fullMatches or _partialMatches, so they have no effect on the partial
                 // button or the tree highlight.
@@ -404,7 +396,7 @@ namespace OneWaySync
                     lblStatus.Text = "Ничего не найдено.";
                 else
                     lblStatus.Text = "Полных: " + _fullMatches.Count + ", частичных: " + _partialMatches.Count +
-                                     (archiveMatches != null ? ", в архивах: " + archiveCount : "");
+                                     (_archiveMatches != null ? ", в архивах: " + archiveCount : "");
 
                 btnShowPartial.Enabled = _partialMatches.Count > 0;
                 Logger.LogInfo("Поиск файлов: \"" + query + "\" в \"" + root + "\", полных=" + _fullMatches.Count +
@@ -455,6 +447,8 @@ namespace OneWaySync
                 foreach (var r in _fullMatches) AddResultItem(r, false);
                 if (_showPartial)
                     foreach (var r in _partialMatches) AddResultItem(r, true);
+                if (_archiveMatches != null)
+                    foreach (var el in _archiveMatches) AddArchiveResultItem(el);
             }
             finally { listResults.EndUpdate(); }
         }

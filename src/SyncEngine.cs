@@ -164,7 +164,7 @@ namespace OneWaySync
                     // This mirrors the folder branch, where excluded target files are never
                     // enumerated for deletion.
                     if (!LongPathHelper.FileExists(sourceFile) &&
-                        !ExclusionMatcher.IsExcluded(sourceFile, effectiveMasks))
+                        !ExclusionMatcher.IsExcluded(entryRelPath, effectiveMasks))
                     {
                         try
                         {

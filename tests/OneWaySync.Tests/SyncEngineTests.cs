@@ -68,6 +68,24 @@ namespace OneWaySync.Tests
         }
 
         [Fact]
+        public void FullSyncToArchive_DeletesEntriesWhenAFolderAboveTheSourceMatchesAMask()
+        {
+            using (var t = new TestFolder())
+            {
+                t.Write(@"demo/packages/pk/p1.txt", "one");
+                t.Write(@"demo/packages/pk/p2.txt", "two");
+                var pair = new SyncPair { SourcePath = t.PathOf("demo/packages/pk"), TargetPath = t.PathOf("dst"), TargetIsArchive = true, DeleteEnabled = true };
+                var engine = new SyncEngine();
+                engine.SetGlobalExclusions(ExclusionMatcher.GetVsMasks());
+
+                engine.FullSync(pair);
+                File.Delete(t.PathOf("demo/packages/pk/p2.txt"));
+                engine.FullSync(pair);
+                Assert.Equal(new[] { "p1.txt" }, ArchiveHelper.ReadEntries(t.PathOf("dst/pk.zip")).Select(e => e.EntryKey));
+            }
+        }
+
+        [Fact]
         public void FullSync_MissingSource_ThrowsAndCreatesNoTarget()
         {
             using (var t = new TestFolder())
