@@ -9,6 +9,10 @@ using SharpCompress.Archives.Tar;
 using SharpCompress.Archives.Rar;
 using SharpCompress.Archives.Zip;
 using SharpCompress.Common;
+using SharpCompress.Compressors;
+using SharpCompress.Compressors.BZip2;
+using SharpCompress.Compressors.Deflate;
+using SharpCompress.Compressors.Xz;
 using SharpCompress.Readers;
 
 namespace OneWaySync
@@ -105,17 +109,41 @@ namespace OneWaySync
                 case ".rar":
                     return RarArchive.Open(fi, opts);
                 case ".tar":
+                    return TarArchive.Open(fi, opts);
                 case ".gz":
                 case ".tgz":
                 case ".bz2":
                 case ".tbz":
                 case ".xz":
                 case ".txz":
-                    return TarArchive.Open(fi, opts);
+                    return OpenCompressed(fi, ext, opts);
                 default:
                     // Неизвестное расширение — пусть SharpCompress сам определит формат
                     return ArchiveFactory.Open(fi);
             }
+        }
+
+        /// <summary>
+        /// Сжатый tar или одиночный сжатый файл: поток распаковывается во временный файл, который
+        /// удаляется при закрытии архива. Внутри tar — его записи, иначе одна запись с именем файла
+        /// без последнего расширения ("a.txt.gz" → "a.txt").
+        /// </summary>
+        private static IArchive OpenCompressed(FileInfo fi, string ext, ReaderOptions opts)
+        {
+            var temp = new FileStream(System.IO.Path.GetTempFileName(), FileMode.Create, FileAccess.ReadWrite,
+                FileShare.None, 81920, FileOptions.DeleteOnClose);
+            using (var input = fi.OpenRead())
+            using (Stream unpacked = ext.EndsWith("gz") ? new GZipStream(input, CompressionMode.Decompress)
+                : ext.Contains("bz") ? new BZip2Stream(input, CompressionMode.Decompress, false)
+                : (Stream)new XZStream(input))
+                unpacked.CopyTo(temp);
+            temp.Position = 0;
+            bool isTar = TarArchive.IsTarFile(temp);
+            temp.Position = 0;
+            if (isTar) return TarArchive.Open(temp, opts);
+            var single = TarArchive.Create();
+            single.AddEntry(System.IO.Path.GetFileNameWithoutExtension(fi.Name), temp, true, temp.Length, fi.LastWriteTime);
+            return single;
         }
 
         /// <summary>

@@ -74,6 +74,28 @@ namespace OneWaySync.Tests
         }
 
         [Fact]
+        public void ArchiveHelper_ReadsCompressedTarballsAndSingleCompressedFiles()
+        {
+            using (var t = new TestFolder())
+            {
+                string tgz = t.PathOf("t.tar.gz");
+                using (var output = File.Create(tgz))
+                using (var writer = new SharpCompress.Writers.Tar.TarWriter(output, new SharpCompress.Writers.Tar.TarWriterOptions(SharpCompress.Common.CompressionType.GZip, true)))
+                    writer.Write("inner/x.txt", new MemoryStream(System.Text.Encoding.ASCII.GetBytes("hello")), DateTime.Now);
+                Assert.Equal("inner/x.txt", Assert.Single(ArchiveHelper.ReadEntries(tgz)).EntryKey);
+                ArchiveHelper.ExtractEntry(tgz, "inner/x.txt", t.PathOf("out"));
+                Assert.Equal("hello", File.ReadAllText(t.PathOf("out/inner/x.txt")));
+
+                string bz2 = t.PathOf("note.txt.bz2");
+                using (var output = File.Create(bz2))
+                using (var writer = new StreamWriter(new SharpCompress.Compressors.BZip2.BZip2Stream(output, SharpCompress.Compressors.CompressionMode.Compress, false)))
+                    writer.Write("plain");
+                var entry = Assert.Single(ArchiveHelper.ReadEntries(bz2));
+                Assert.Equal(new object[] { "note.txt", 5L }, new object[] { entry.EntryKey, entry.Size });
+            }
+        }
+
+        [Fact]
         public void DeletedFolderCleaner_RemovesOnlyOldTrashFolders()
         {
             using (var t = new TestFolder())
