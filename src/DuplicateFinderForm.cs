@@ -369,9 +369,8 @@ namespace OneWaySync
                 if (IsVirtualArchivePath(f.FullPath))
                 {
                     // Archive entries use a virtual path of the form "archive!inner". The text
-                    // before the first '!' is taken as the archive file. A real disk path that
-                    // contains '!' is also classed as virtual by IsVirtualArchivePath.
-                    int sep = f.FullPath.IndexOf('!');
+                    // before the separator is the archive file, even when its folder has a '!'.
+                    int sep = ArchiveSeparatorIndex(f.FullPath);
                     string archivePath = f.FullPath.Substring(0, sep);
                     System.Diagnostics.Process.Start("explorer.exe", "/select,\"" + archivePath + "\"");
                     return;
@@ -497,7 +496,18 @@ namespace OneWaySync
         }
 
         private static bool IsVirtualArchivePath(string path)
-            => !string.IsNullOrEmpty(path) && path.Contains("!");
+            => !string.IsNullOrEmpty(path) && ArchiveSeparatorIndex(path) >= 0;
+
+        /// <summary>
+        /// The '!' after which the text before it is an archive file on disk, or -1. A disk file
+        /// whose folder or name holds a '!' has no such separator.
+        /// </summary>
+        private static int ArchiveSeparatorIndex(string path)
+        {
+            for (int i = path.IndexOf('!'); i >= 0; i = path.IndexOf('!', i + 1))
+                if (ArchiveHelper.IsArchive(path.Substring(0, i)) && File.Exists(path.Substring(0, i))) return i;
+            return -1;
+        }
 
         private void ExtractArchiveEntries(System.Collections.Generic.List<DuplicateFile> entries)
         {
@@ -513,9 +523,9 @@ namespace OneWaySync
                 {
                     try
                     {
-                        int sep = f.FullPath.IndexOf('!');
-                        // Only the first '!' splits the path, so an inner path that itself
-                        // contains '!' stays whole after the separator.
+                        int sep = ArchiveSeparatorIndex(f.FullPath);
+                        // Only the archive's own '!' splits the path, so an inner path that
+                        // itself contains '!' stays whole after the separator.
                         if (sep < 0) { errors++; continue; }
                         string archivePath = f.FullPath.Substring(0, sep);
                         string innerPath = f.FullPath.Substring(sep + 1);

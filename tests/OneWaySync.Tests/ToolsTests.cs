@@ -34,6 +34,21 @@ namespace OneWaySync.Tests
         }
 
         [Fact]
+        public void DuplicateFinder_TellsArchiveEntriesFromDiskFilesWhoseFolderHasAnExclamationMark()
+        {
+            using (var t = new TestFolder())
+            {
+                string diskFile = t.Write("x!y/p.txt", "same");
+                string zip = t.PathOf("x!y/a.zip");
+                using (ZipFile.Open(zip, ZipArchiveMode.Create)) { }
+                var isVirtual = typeof(DuplicateFinderForm).GetMethod("IsVirtualArchivePath", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static);
+
+                Assert.False((bool)isVirtual.Invoke(null, new object[] { diskFile }));
+                Assert.True((bool)isVirtual.Invoke(null, new object[] { zip + "!in/p.txt" }));
+            }
+        }
+
+        [Fact]
         public void FileSearcher_ReportsFullPartialAndMaskHits()
         {
             using (var t = new TestFolder())
