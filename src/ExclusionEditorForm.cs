@@ -482,6 +482,9 @@ namespace OneWaySync
                 _working[idx] = newMask;
 
             RefreshUI();
+            // The rebuilt list already shows the new mask in its sorted place; letting the edit
+            // through would write the label into whatever row now stands at the old index.
+            e.CancelEdit = true;
         }
 
         private void BtnRemove_Click(object sender, EventArgs e)
