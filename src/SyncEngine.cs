@@ -210,6 +210,11 @@ namespace OneWaySync
 
                 if (overwrite)
                 {
+                    // A read-only target (its attributes were copied from a read-only source)
+                    // would refuse the overwrite, so the flag is cleared first.
+                    FileAttributes dstAttributes = LongPathHelper.GetAttributes(targetFile);
+                    if ((dstAttributes & FileAttributes.ReadOnly) != 0)
+                        LongPathHelper.SetAttributes(targetFile, dstAttributes & ~FileAttributes.ReadOnly);
                     // The write time and attributes are copied after the content. The next run
                     // then sees equal size and time and skips the file.
                     LongPathHelper.CopyFile(sourceFile, targetFile, overwrite: true);
