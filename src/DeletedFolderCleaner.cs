@@ -40,24 +40,29 @@ namespace OneWaySync
             foreach (var root in roots)
             {
                 if (string.IsNullOrWhiteSpace(root) || !Directory.Exists(root)) continue;
-                try
+                // Folder by folder, so an unreadable subfolder is skipped alone and the rest of the
+                // root is still searched. A folder is listed before the folders inside it.
+                var pending = new Stack<string>();
+                pending.Push(root);
+                while (pending.Count > 0)
                 {
-                    // One unreadable subfolder throws out of the whole enumeration, so the rest of
-                    // that root is skipped silently and folders already added from it stay in the
-                    // result.
-                    foreach (var dir in Directory.EnumerateDirectories(root, "_deleted_*",
-                        SearchOption.AllDirectories))
+                    string current = pending.Pop();
+                    try
                     {
-                        var name = Path.GetFileName(dir);
-                        if (DeletedNamePattern.IsMatch(name))
-                            result.Add(dir);
+                        foreach (var dir in Directory.GetDirectories(current))
+                        {
+                            var name = Path.GetFileName(dir);
+                            if (DeletedNamePattern.IsMatch(name))
+                                result.Add(dir);
+                            pending.Push(dir);
+                        }
                     }
-                }
-                catch (UnauthorizedAccessException) { }
-                catch (DirectoryNotFoundException) { }
-                catch (Exception ex)
-                {
-                    Logger.LogError("Ошибка поиска _deleted_ в " + root, ex);
+                    catch (UnauthorizedAccessException) { }
+                    catch (DirectoryNotFoundException) { }
+                    catch (Exception ex)
+                    {
+                        Logger.LogError("Ошибка поиска _deleted_ в " + current, ex);
+                    }
                 }
             }
             return result;
@@ -80,7 +85,7 @@ namespace OneWaySync
             foreach (var folder in folders)
             {
                 var dateOpt = ParseDateFromName(Path.GetFileName(folder));
-                if (dateOpt.HasValue && dateOpt.Value < cutoff)
+                if (dateOpt.HasValue && dateOpt.Value < cutoff && !IsInsideAny(folder, result.DeletedPaths))
                 {
                     result.FoldersDeleted++;
                     result.BytesFreed += GetDirectorySize(folder);
@@ -104,7 +109,7 @@ namespace OneWaySync
             foreach (var folder in folders)
             {
                 var dateOpt = ParseDateFromName(Path.GetFileName(folder));
-                if (!dateOpt.HasValue || dateOpt.Value >= cutoff) continue;
+                if (!dateOpt.HasValue || dateOpt.Value >= cutoff || IsInsideAny(folder, result.DeletedPaths)) continue;
 
                 try
                 {
@@ -112,9 +117,8 @@ namespace OneWaySync
                     // If the delete fails partway, nothing is added even though some files may
                     // already be removed.
                     var size = GetDirectorySize(folder);
-                    // Recursive delete. A trash folder nested inside another one that was deleted
-                    // earlier in this loop no longer exists, so its delete throws and is counted
-                    // as an error.
+                    // Recursive delete. A trash folder nested inside one deleted earlier in this
+                    // loop went with it and was skipped above.
                     Directory.Delete(folder, true);
                     result.FoldersDeleted++;
                     result.BytesFreed += size;
@@ -141,6 +145,7 @@ namespace OneWaySync
 
             foreach (var folder in folders)
             {
+                if (IsInsideAny(folder, result.DeletedPaths)) continue;
                 try
                 {
                     var size = GetDirectorySize(folder);
@@ -170,14 +175,21 @@ namespace OneWaySync
 
             foreach (var folder in folders)
             {
-                // In this preview FoldersDeleted means "would be deleted" and always equals
-                // FoldersFound.
+                // In this preview FoldersDeleted means "would be deleted": every folder found,
+                // less those inside another one, which go with it.
+                if (IsInsideAny(folder, result.DeletedPaths)) continue;
                 result.FoldersDeleted++;
                 result.BytesFreed += GetDirectorySize(folder);
                 result.DeletedPaths.Add(folder);
             }
             return result;
         }
+
+        /// <summary>
+        /// A trash folder inside one already taken is counted and deleted with it.
+        /// </summary>
+        private static bool IsInsideAny(string folder, List<string> taken)
+            => taken.Exists(p => folder.StartsWith(p + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase));
 
         private static DateTime? ParseDateFromName(string name)
         {
