@@ -215,8 +215,10 @@ namespace OneWaySync
                     var node = new TreeNode(Path.GetFileName(dir)) { Tag = dir };
                     node.Nodes.Add("__placeholder__");
                     // Newly loaded nodes take the highlight from the current result sets, so
-                    // folders that were expanded after the search still show matches.
-                    ApplyNodeHighlight(node, dir);
+                    // folders that were expanded after the search still show matches. While a
+                    // search runs the worker is still filling those sets; the highlight then comes
+                    // from UpdateTreeHighlight once it ends.
+                    if (!_isSearching) ApplyNodeHighlight(node, dir);
                     parent.Nodes.Add(node);
                 }
             }
@@ -379,7 +381,7 @@ namespace OneWaySync
                     // The same token is passed to Task.Run and checked inside the loop, so
                     // cancelling either stops the task before it starts or throws
                     // OperationCanceledException between archives, which lands in the catch below.
-                    _archiveMatches = await Task.Run(() => SearchInsideArchives(root, queryLocal, matchCaseLocal, filesLocal, _cts.Token), _cts.Token);
+                    _archiveMatches = await Task.Run(() => SearchInsideArchives(root, queryLocal, matchCaseLocal, filesLocal, reporter, _cts.Token), _cts.Token);
                 }
 
                 // Results are added to the list only after both phases are done, so a cancelled
@@ -598,7 +600,7 @@ namespace OneWaySync
             return sz.ToString("0.##") + " " + suffixes[i];
         }
 
-        private List<ArchiveEntryInfo> SearchInsideArchives(string root, string query, bool matchCase, bool filesOnly, CancellationToken token)
+        private List<ArchiveEntryInfo> SearchInsideArchives(string root, string query, bool matchCase, bool filesOnly, IProgress<string> reporter, CancellationToken token)
         {
             var result = new List<ArchiveEntryInfo>();
             StringComparison cmp = matchCase ? StringComparison.Ordinal : StringComparison.OrdinalIgnoreCase;
@@ -641,9 +643,7 @@ namespace OneWaySync
                 {
                     _lastReport = DateTime.Now;
                     int completed = result.Count;
-                    // This Progress is created on a pool thread, where there is no UI context, so
-                    // its callback is posted to the thread pool rather than the UI thread.
-                    IProgress<string> reporter = new Progress<string>(msg => lblStatus.Text = msg);
+                    // The reporter was created on the UI thread, so the label is set there.
                     reporter.Report("В архивах найдено: " + completed);
                 }
             }
