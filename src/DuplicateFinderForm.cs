@@ -421,6 +421,8 @@ namespace OneWaySync
 
         private void BtnDelete_Click(object sender, System.EventArgs e)
         {
+            // Search and hash checks both disable btnSearch; files must not move under either.
+            if (!btnSearch.Enabled) return;
             var checkedFiles = listView.CheckedItems.Cast<System.Windows.Forms.ListViewItem>()
                 .Select(i => i.Tag as DuplicateFile).Where(f => f != null).ToList();
             if (checkedFiles.Count == 0) return;
@@ -691,7 +693,7 @@ namespace OneWaySync
                 return;
             }
 
-            btnSearch.Enabled = btnBrowse.Enabled = false;
+            btnSearch.Enabled = btnBrowse.Enabled = btnDelete.Enabled = false;
             btnCancel.Enabled = true;
             progress.Style = ProgressBarStyle.Marquee;
             // The Cancel button cancels this token. The token is set to null in finally, and
