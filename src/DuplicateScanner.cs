@@ -291,11 +291,12 @@ namespace OneWaySync
             string nameWithoutExt = Path.GetFileNameWithoutExtension(info.Name);
 
             var match = DupSuffix.Match(nameWithoutExt);
-            if (match.Success)
+            // A number too large for an int, or in non-ASCII digits, is no copy number: the name
+            // stays whole, as for an original.
+            if (match.Success && int.TryParse(match.Groups["num"].Value, out int num))
             {
                 // TrimEnd removes any trailing spaces the lazy group may still hold.
                 string baseName = match.Groups["base"].Value.TrimEnd();
-                int num = int.Parse(match.Groups["num"].Value);
                 return (baseName, num);
             }
 
