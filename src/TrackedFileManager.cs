@@ -510,46 +510,58 @@ namespace OneWaySync
             if (saveCurrentAsNew)
                 newVersion = SaveFolderVersion(f, "Сохранено перед восстановлением версии " + version.Number);
 
-            // очищаем исходную папку
+            // The folder's watcher is paused while the restore clears and refills it, so its own
+            // deletes and writes are not journaled and do not mark the folder Modified again.
+            FileSystemWatcher watcher;
+            lock (_lock) _folderWatchers.TryGetValue(f.SourcePath, out watcher);
+            if (watcher != null) watcher.EnableRaisingEvents = false;
             try
             {
-                foreach (string file in SafeFileEnumerator.EnumerateFiles(f.SourcePath))
+                // очищаем исходную папку
+                try
                 {
-                    // Clearing read-only attributes lets read-only files be deleted. Each failure
-                    // is ignored, so files that stay locked are overwritten by extraction or
-                    // simply remain.
-                    try { LongPathHelper.SetAttributes(file, FileAttributes.Normal); } catch { }
-                    try { LongPathHelper.DeleteFile(file); } catch { }
-                }
-                foreach (string dir in LongPathHelper.GetDirectories(f.SourcePath))
-                {
-                    // Subdirectories are removed after the files, recursively, which clears empty
-                    // and leftover folders.
-                    try { Directory.Delete(LongPathHelper.ToLongPath(dir), true); } catch { }
-                }
-            }
-            catch (Exception ex) { Logger.LogError("Не удалось очистить папку перед восстановлением", ex); throw; }
-
-            // распаковываем архив
-            using (var archive = ZipFile.OpenRead(LongPathHelper.ToLongPath(archivePath)))
-            {
-                foreach (var entry in archive.Entries)
-                {
-                    string rel = entry.FullName.Replace('/', Path.DirectorySeparatorChar);
-                    string dest = Path.Combine(f.SourcePath, rel);
-                    string destDir = Path.GetDirectoryName(dest);
-                    if (!string.IsNullOrEmpty(destDir))
-                        LongPathHelper.CreateDirectory(destDir);
-                    // Entries with an empty Name are directory entries. For them only the
-                    // directory is created.
-                    if (!string.IsNullOrEmpty(entry.Name))
+                    foreach (string file in SafeFileEnumerator.EnumerateFiles(f.SourcePath))
                     {
-                        // Overwrite is on, so files that survived clearing are replaced by the
-                        // archived content.
-                        try { entry.ExtractToFile(LongPathHelper.ToLongPath(dest), true); }
-                        catch (Exception ex) { Logger.LogError("Не удалось извлечь запись: " + entry.FullName, ex); }
+                        // Clearing read-only attributes lets read-only files be deleted. Each failure
+                        // is ignored, so files that stay locked are overwritten by extraction or
+                        // simply remain.
+                        try { LongPathHelper.SetAttributes(file, FileAttributes.Normal); } catch { }
+                        try { LongPathHelper.DeleteFile(file); } catch { }
+                    }
+                    foreach (string dir in LongPathHelper.GetDirectories(f.SourcePath))
+                    {
+                        // Subdirectories are removed after the files, recursively, which clears empty
+                        // and leftover folders.
+                        try { Directory.Delete(LongPathHelper.ToLongPath(dir), true); } catch { }
                     }
                 }
+                catch (Exception ex) { Logger.LogError("Не удалось очистить папку перед восстановлением", ex); throw; }
+
+                // распаковываем архив
+                using (var archive = ZipFile.OpenRead(LongPathHelper.ToLongPath(archivePath)))
+                {
+                    foreach (var entry in archive.Entries)
+                    {
+                        string rel = entry.FullName.Replace('/', Path.DirectorySeparatorChar);
+                        string dest = Path.Combine(f.SourcePath, rel);
+                        string destDir = Path.GetDirectoryName(dest);
+                        if (!string.IsNullOrEmpty(destDir))
+                            LongPathHelper.CreateDirectory(destDir);
+                        // Entries with an empty Name are directory entries. For them only the
+                        // directory is created.
+                        if (!string.IsNullOrEmpty(entry.Name))
+                        {
+                            // Overwrite is on, so files that survived clearing are replaced by the
+                            // archived content.
+                            try { entry.ExtractToFile(LongPathHelper.ToLongPath(dest), true); }
+                            catch (Exception ex) { Logger.LogError("Не удалось извлечь запись: " + entry.FullName, ex); }
+                        }
+                    }
+                }
+            }
+            finally
+            {
+                if (watcher != null) watcher.EnableRaisingEvents = true;
             }
 
             var stats = GetFolderStats(f.SourcePath);
@@ -669,6 +681,8 @@ namespace OneWaySync
 
         private void CreateWatcher(string folder)
         {
+            // One watcher per folder: AddFile before Start, then Start, both ask for it.
+            if (_watchers.ContainsKey(folder)) return;
             try
             {
                 var w = new FileSystemWatcher(folder)
