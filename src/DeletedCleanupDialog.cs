@@ -147,14 +147,18 @@ namespace OneWaySync
         }
 
         /// <summary>
-        /// A failed save is only logged. The dialog still closes with OK and logs the settings as
-        /// saved.
+        /// A failed save is logged and shown, and the dialog stays open.
         /// </summary>
         private void BtnSave_Click(object sender, EventArgs e)
         {
             SaveSettings();
             try { _config.Save(_configPath); }
-            catch (Exception ex) { Logger.LogError("\u041D\u0435 \u0443\u0434\u0430\u043B\u043E\u0441\u044C \u0441\u043E\u0445\u0440\u0430\u043D\u0438\u0442\u044C \u043A\u043E\u043D\u0444\u0438\u0433", ex); }
+            catch (Exception ex)
+            {
+                Logger.LogError("\u041D\u0435 \u0443\u0434\u0430\u043B\u043E\u0441\u044C \u0441\u043E\u0445\u0440\u0430\u043D\u0438\u0442\u044C \u043A\u043E\u043D\u0444\u0438\u0433", ex);
+                MessageBox.Show("\u041E\u0448\u0438\u0431\u043A\u0430: " + ex.Message, "\u041E\u0448\u0438\u0431\u043A\u0430", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                return;
+            }
             Logger.LogInfo("\u041D\u0430\u0441\u0442\u0440\u043E\u0439\u043A\u0438 \u043E\u0447\u0438\u0441\u0442\u043A\u0438 \u043A\u043E\u0440\u0437\u0438\u043D\u044B \u0441\u043E\u0445\u0440\u0430\u043D\u0435\u043D\u044B: \u0430\u0432\u0442\u043E=" +
                 (_config.AutoCleanupDeleted ? "\u0432\u043A\u043B" : "\u0432\u044B\u043A\u043B") + ", \u0434\u043D\u0435\u0439=" + _config.DeletedRetentionDays);
             DialogResult = DialogResult.OK;
