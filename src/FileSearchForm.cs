@@ -38,7 +38,7 @@ namespace OneWaySync
         private CancellationTokenSource _cts;
         private bool _showPartial;
         private bool _isSearching;
-        private int _totalScanned;
+        private int _matchesFound;
         private DateTime _lastReport = DateTime.MinValue;
 
         public FileSearchForm()
@@ -307,7 +307,7 @@ namespace OneWaySync
             _archiveMatches = null;
             _showPartial = false;
             _isSearching = true;
-            _totalScanned = 0;
+            _matchesFound = 0;
             _lastReport = DateTime.MinValue;
 
             btnSearch.Enabled = false;
@@ -354,16 +354,14 @@ namespace OneWaySync
                                 _partialMatches.Add(result);
                                 _partialMatchFolders.Add(result.ParentFolder ?? "");
                             }
-                            // Despite the name, this counts reported matches, full and partial,
-                            // not every entry that was scanned.
-                            _totalScanned++;
+                            _matchesFound++;
 
                             // Throttles status updates to at most one every 200 ms, so a search
                             // with many hits does not flood the UI thread with posted messages.
                             if ((DateTime.Now - _lastReport).TotalMilliseconds > 200)
                             {
                                 _lastReport = DateTime.Now;
-                                ((IProgress<string>)reporter).Report("Найдено: " + _totalScanned);
+                                ((IProgress<string>)reporter).Report("Найдено: " + _matchesFound);
                             }
                         }, _cts.Token);
                 }, _cts.Token);
