@@ -368,18 +368,15 @@ namespace OneWaySync
 
                 // Фаза 2 (опционально): обход архивов.
                 bool includeArchives = chkSearchArchives.Checked;
-                // filesLocal only makes SearchInsideArchives skip entries with an empty name;
+                // searchFiles only makes SearchInsideArchives skip entries with an empty name;
                 // directory entries are not filtered apart from that.
                 if (includeArchives && (searchFiles || searchDirs))
                 {
                     lblStatus.Text = "Сканирование архивов...";
-                    string queryLocal = query;
-                    bool matchCaseLocal = matchCase;
-                    bool filesLocal = searchFiles;
                     // The same token is passed to Task.Run and checked inside the loop, so
                     // cancelling either stops the task before it starts or throws
                     // OperationCanceledException between archives, which lands in the catch below.
-                    _archiveMatches = await Task.Run(() => SearchInsideArchives(root, queryLocal, matchCaseLocal, filesLocal, reporter, _cts.Token), _cts.Token);
+                    _archiveMatches = await Task.Run(() => SearchInsideArchives(root, query, matchCase, searchFiles, reporter, _cts.Token), _cts.Token);
                 }
 
                 // Results are added to the list only after both phases are done, so a cancelled
@@ -640,9 +637,8 @@ namespace OneWaySync
                 if ((DateTime.Now - _lastReport).TotalMilliseconds > 200)
                 {
                     _lastReport = DateTime.Now;
-                    int completed = result.Count;
                     // The reporter was created on the UI thread, so the label is set there.
-                    reporter.Report("В архивах найдено: " + completed);
+                    reporter.Report("В архивах найдено: " + result.Count);
                 }
             }
 
