@@ -40,8 +40,7 @@ namespace OneWaySync
         public DuplicateFinderForm(string initialPath, SyncConfig config, string configPath = null)
         {
             _config = config;
-            _configPath = configPath ?? System.IO.Path.Combine(
-                Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "OneWaySync", "config.xml");
+            _configPath = configPath ?? SyncConfig.DefaultPath;
             InitializeComponent();
             this.Icon = Properties.Resources.content_duplicate;
             RestoreWindowState();
@@ -273,11 +272,10 @@ namespace OneWaySync
                     var lvg = new System.Windows.Forms.ListViewGroup(groupName) { HeaderAlignment = System.Windows.Forms.HorizontalAlignment.Left };
                     listView.Groups.Add(lvg);
 
-                    var original = g.Files.FirstOrDefault(f => f.IsOriginal);
+                    var keep = g.Files.FirstOrDefault(f => f.IsOriginal);
                     // With no file flagged IsOriginal, the earliest-created file is kept. First()
                     // assumes every group holds at least one file and throws on an empty group.
-                    if (original == null) original = g.Files.OrderBy(f => f.Created).First();
-                    var keep = original;
+                    if (keep == null) keep = g.Files.OrderBy(f => f.Created).First();
 
                     foreach (var f in g.Files)
                     {
@@ -689,7 +687,7 @@ namespace OneWaySync
 
             if (group.HashChecked)
             {
-                lblStatus.Text = $"Хеш этой группы уже проверен.";
+                lblStatus.Text = "Хеш этой группы уже проверен.";
                 return;
             }
 
