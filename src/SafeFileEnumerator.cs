@@ -48,7 +48,7 @@ namespace OneWaySync
         }
 
         /// <summary>Число файлов и их общий размер — по тому же обходу.</summary>
-        public static (int, long) GetStats(string root, IList<string> masks)
+        public static (int count, long size) GetStats(string root, IList<string> masks)
         {
             int count = 0;
             long size = 0;

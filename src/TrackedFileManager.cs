@@ -477,8 +477,8 @@ namespace OneWaySync
             };
             f.Versions.Add(v);
             f.LastVersionAt = v.SavedAt;
-            f.LastSeenSize = stats.Item2;
-            f.LastSeenFileCount = stats.Item1;
+            f.LastSeenSize = stats.size;
+            f.LastSeenFileCount = stats.count;
             try { f.LastSeenModified = LongPathHelper.GetLastWriteTimeUtc(f.SourcePath).ToLocalTime(); } catch { }
             f.Status = TrackedStatus.Tracked;
 
