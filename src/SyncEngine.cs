@@ -9,7 +9,7 @@ namespace OneWaySync
         private List<string> _globalExclusions = new List<string>();
 
         /// <summary>
-        /// Задать глобальные маски исключений (обычно загружаются из settings.json)
+        /// Задать глобальные маски исключений (обычно загружаются из config.xml)
         /// </summary>
         public void SetGlobalExclusions(List<string> masks)
         {
@@ -19,7 +19,7 @@ namespace OneWaySync
 
         /// <summary>
         /// Получить объединённые маски для пары:
-        /// глобальные (из настроек) + локальные (из JSON конфига)
+        /// глобальные (из настроек) + локальные (из пары)
         /// </summary>
         private List<string> GetEffectiveMasks(SyncPair pair)
         {
