@@ -451,7 +451,7 @@ namespace OneWaySync
             if (e.Label == null)
                 return;
 
-            string newMask = (e.Label ?? "").Trim();
+            string newMask = e.Label.Trim();
             if (string.IsNullOrEmpty(newMask))
             {
                 e.CancelEdit = true;
